@@ -8,6 +8,11 @@ using System.Windows.Media;
 
 namespace TelroTra {
     /// <summary>
+    /// How a line is coloured. Normal is the same plain ink as Plain.
+    /// </summary>
+    public enum Ink { Plain, Normal = Plain, Dim, Bad, Warn, Done, Header }
+
+    /// <summary>
     /// One line on a panel: text, an optional right-aligned note, an
     /// optional dot and an optional bar.
     /// </summary>

@@ -321,8 +321,8 @@ public class MapView : FrameworkElement
     /// <summary>What the cached bitmap was drawn for; a change redraws it.</summary>
     string cacheKey = "";
     public Track Me = new();
-    public Dictionary<string, (string Label, Track T)> Mates = new();
-    public Dictionary<string, (double Progress, bool Disc)> MateInfo = new();
+    public Dictionary<string, (string Label, Track Track)> Mates = new();
+    public Dictionary<string, (double Health, bool Bleeding)> MateInfo = new();
     // Waypoint screen positions from the last render, for hit-testing.
     readonly List<(Waypoint W, Point At)> drawnWaypoints = [];
     public List<Waypoint> Waypoints = [];
@@ -462,9 +462,9 @@ public class MapView : FrameworkElement
                 if (!track.Has) continue;
                 Point at = At(track.X, track.Y);
                 dc.DrawEllipse(MateFill, Dark, at, 5, 5);
-                if (MateInfo.TryGetValue(mate.Key, out var info) && !double.IsNaN(info.Progress))
+                if (MateInfo.TryGetValue(mate.Key, out var info) && !double.IsNaN(info.Health))
                 {
-                    double progress = Math.Max(0, Math.Min(1, info.Progress));
+                    double progress = Math.Max(0, Math.Min(1, info.Health));
                     dc.DrawEllipse(null, MateRingTrack, at, 8.5, 8.5);
                     Pen ring = progress > 0.6 ? MateRingGood : progress > 0.3 ? MateRingMid : MateRingLow;
                     // An arc from a point back to itself draws nothing, so near-full progress is
@@ -486,7 +486,7 @@ public class MapView : FrameworkElement
                         dc.DrawGeometry(null, ring, arc);
                     }
                 }
-                if (MateInfo.TryGetValue(mate.Key, out var state) && state.Disc)
+                if (MateInfo.TryGetValue(mate.Key, out var state) && state.Bleeding)
                     dc.DrawEllipse(BleedFill, Dark, new Point(at.X + 7, at.Y - 7), 3, 3);
                 Text(dc, label, new Point(at.X, at.Y - 17), 11, Brushes.White);
             }
