@@ -85,7 +85,7 @@ namespace TelroTra {
 
         string Eta(double target) {
             if (Double.IsNaN(Growth) || Growth >= target) return "";
-            if (Step <= 0 || StepGap <= 0) return " (estimating…)";
+            if (!(Step > 0) || !(StepGap > 0)) return " (estimating…)";
             // Steps remaining times seconds per step. For example, 0.60 to 0.75 at 0.005 per 30 s
             // is 30 steps, 900 s, shown as "~15 min".
             double sec = (target - Growth) / Step * StepGap;
