@@ -156,7 +156,8 @@ namespace TelroTra
             catch (Exception) { return; }
             if (m == null) return;
             if (m.TryGetValue("connected", out var c)) Connected = c is bool b && b;
-            if (m.TryGetValue("nearby", out _)) Nearby = (int)Math.Max(0, Api.Num(m, "nearby"));
+            var nearby = Api.Num(m, "nearby");
+            if (!double.IsNaN(nearby)) Nearby = (int)nearby;
             if (m.TryGetValue("message", out var msg)) Message = msg?.ToString() ?? "";
             if (m.TryGetValue("talking", out var t) && t is object[] list)
                 Talking = list.OfType<Dictionary<string, object>>().Select(p => (
