@@ -56,7 +56,7 @@ namespace TelroTra.Tests
 
         public Config NewConfig(string token = "tok") => new Config { Server = Url, Token = token };
 
-        public static int FreePort()
+        static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
