@@ -294,8 +294,11 @@ namespace TelroTra
                     catch (Exception e)
                     {
                         // A 401 or 403 means the token won't do: say so, and wait longer
-                        // each time before trying again.
-                        var refused = e.Message.Contains("401") || e.Message.Contains("403");
+                        // each time before trying again. The classic framework puts the status
+                        // in an inner exception's message, so each one is read.
+                        var said = "";
+                        for (var x = e; x != null; x = x.InnerException) said += x.Message + "\n";
+                        var refused = said.Contains("401") || said.Contains("403");
                         state(refused ? "refused" : "offline");
                         // Refusals wait 15, 30, 60, 120, 240 and then 300 seconds at most; any
                         // other failure goes back to 3 seconds.
