@@ -68,7 +68,8 @@ namespace TelroTra {
                 if (p.Equals("Ctrl", StringComparison.OrdinalIgnoreCase)) mods |= MOD_CONTROL;
                 else if (p.Equals("Alt", StringComparison.OrdinalIgnoreCase)) mods |= MOD_ALT;
                 else if (p.Equals("Shift", StringComparison.OrdinalIgnoreCase)) mods |= MOD_SHIFT;
-                else if (!Enum.TryParse(p, true, out key)) return false;
+                // A lone digit is the key D0 to D9; parsed as it is, "1" would be the value 1.
+                else if (!Enum.TryParse(p.Length == 1 && char.IsDigit(p[0]) ? "D" + p : p, true, out key)) return false;
             }
             // A combo of modifiers only leaves key at None and is rejected. MOD_NOREPEAT makes
             // holding the combo fire once, not repeatedly.
@@ -80,6 +81,8 @@ namespace TelroTra {
             Keys k;
             // Only the high bit (key down now) is tested. The low bit reports presses since an
             // earlier call, which would give false hits.
+            // A lone digit is the key D0 to D9, as in Hotkey.
+            if (name != null && name.Length == 1 && char.IsDigit(name[0])) name = "D" + name;
             return Enum.TryParse(name ?? "", true, out k) && k != Keys.None && (GetAsyncKeyState((int)k) & 0x8000) != 0;
         }
 
