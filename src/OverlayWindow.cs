@@ -274,7 +274,7 @@ namespace TelroTra
             // Health is rounded to steps of 1/40, and NaN is written as -1, so small health
             // changes do not repaint.
             foreach (var kv in view.MateInfo) sb.Append('|').Append(kv.Key).Append(double.IsNaN(kv.Value.Health) ? -1 : Math.Round(kv.Value.Health * 40)).Append(kv.Value.Bleeding);
-            sb.Append('|').Append(aiVersion);
+            sb.Append('|').Append(aiVersion).Append('|').Append(view.FoodVersion);
             return sb.ToString();
         }
 
