@@ -364,8 +364,8 @@ namespace TelroTra
             Yaw = yaw;
             // A NaN camera keeps the last known one.
             if (!double.IsNaN(cam)) Cam = cam;
-            // Standing still: nothing to ease.
-            if (Has && Math.Abs(x - x1) < 1 && Math.Abs(y - y1) < 1) return;
+            // Standing still: nothing to ease, and no speed to lead by.
+            if (Has && Math.Abs(x - x1) < 1 && Math.Abs(y - y1) < 1) { vx = vy = 0; return; }
             // The first reading, or a jump beyond SNAP on either axis, places the drawn point at
             // once with no speed. A single reading is therefore drawn exactly where it was read.
             if (!Has || Math.Abs(x - x1) > SNAP || Math.Abs(y - y1) > SNAP)
