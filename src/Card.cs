@@ -34,7 +34,7 @@ namespace TelroTra {
         /// 86. No bar is -1.
         /// </summary>
         public string Key =>
-            $"{Text}\u001F{(int)Ink}\u001F{Bold}\u001F{(Double.IsNaN(Bar) ? -1 : Math.Round(Bar * 200))}\u001F{Right}\u001F{Dot}\u001F{Gap}";
+            $"{Text}\u001F{(int)Ink}\u001F{Bold}\u001F{(Double.IsNaN(Bar) ? -1 : Math.Round(Bar * 200))}\u001F{BarColour}\u001F{Right}\u001F{Dot}\u001F{Gap}";
     }
 
     /// <summary>
