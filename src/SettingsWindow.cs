@@ -64,6 +64,7 @@ namespace TelroTra {
         private static readonly Font Body = new Font("Segoe UI", 9.5f);
         private static readonly Font Note = new Font("Segoe UI", 8.5f);
         private static readonly Font Bold = new Font("Segoe UI", 9.5f, FontStyle.Bold);
+        private static readonly Font Title = new Font("Segoe UI", 12, FontStyle.Bold);
 
         // Tabs hold one stack of controls each, laid out top to bottom with
         // the same left margin.
@@ -388,7 +389,7 @@ namespace TelroTra {
                 MaximizeBox = false, MinimizeBox = false, TopMost = true, Font = Body,
             };
             try {
-                var title = new Label { Location = new Point(18, 16), Size = new Size(424, 26), Font = new Font("Segoe UI", 12, FontStyle.Bold) };
+                var title = new Label { Location = new Point(18, 16), Size = new Size(424, 26), Font = Title };
                 var text = new Label { Location = new Point(18, 52), Size = new Size(424, 220) };
                 var back = new Button { Text = "Back", Location = new Point(258, 284), Size = new Size(84, 30) };
                 var next = new Button { Location = new Point(352, 284), Size = new Size(90, 30) };
