@@ -57,6 +57,7 @@ namespace TelroTra
         bool relinkAsked;
         bool unlinked;
         bool savingWaypoints;
+        volatile int waypointEdits;
         const int WAYPOINT_LIMIT = 20;
         const int WM_HOTKEY = 0x0312;
 
@@ -519,9 +520,11 @@ namespace TelroTra
             {
                 try
                 {
+                    var edits = waypointEdits;
                     var wps = await api.Waypoints();
-                    // Skipped during a local save, see ChangeWaypoints.
-                    if (!savingWaypoints) await Dispatcher.BeginInvoke(new Action(() => view.Waypoints = wps));
+                    // Skipped during a local save, or after a local edit made while this fetch was
+                    // out, see ChangeWaypoints. Both are read on the window's thread.
+                    await Dispatcher.BeginInvoke(new Action(() => { if (!savingWaypoints && edits == waypointEdits) view.Waypoints = wps; }));
                 }
                 catch (Exception) { }
                 // After the website refuses the link, polling drops from every 4 seconds to every
@@ -735,6 +738,7 @@ namespace TelroTra
             var list = view.Waypoints.Select(w => new Waypoint { Id = w.Id, Name = w.Name, X = w.X, Y = w.Y, Guided = w.Guided }).ToList();
             change(list);
             view.Waypoints = list;
+            waypointEdits++;
             lastSignature = "";
             // While this is true the poll loop skips applying its result, so a fetch started
             // before the save cannot undo the local edit.
