@@ -79,10 +79,10 @@ namespace TelroTra {
         // Key held globally.
         public static bool KeyHeld(string name) {
             Keys k;
-            // Only the high bit (key down now) is tested. The low bit reports presses since an
-            // earlier call, which would give false hits.
             // A lone digit is the key D0 to D9, as in Hotkey.
             if (name != null && name.Length == 1 && char.IsDigit(name[0])) name = "D" + name;
+            // Only the high bit (key down now) is tested. The low bit reports presses since an
+            // earlier call, which would give false hits.
             return Enum.TryParse(name ?? "", true, out k) && k != Keys.None && (GetAsyncKeyState((int)k) & 0x8000) != 0;
         }
 
