@@ -56,8 +56,8 @@ namespace TelroTra {
             elder = p.Elder;
             // Taking the low flags from the baseline reading means a dino already low when first
             // seen doesn't warn.
-            hungerLow = s.Read0 && s.Hunger < LOW;
-            thirstLow = s.Read0 && s.Thirst < LOW;
+            hungerLow = s.HasVitals && s.Hunger < LOW;
+            thirstLow = s.HasVitals && s.Thirst < LOW;
         }
 
         // First reading, or growth dropping (a new dino): just remember, do
@@ -85,11 +85,11 @@ namespace TelroTra {
                 Add(c.NotifyPrime, "Prime eligible!", "Grow to 100% to become a prime elder.", Ink.Done);
             if (p.Elder && !elder)
                 Add(c.NotifyPrime, "Prime elder!", "Your dino is a prime elder.", Ink.Done);
-            if (s.Read0 && !double.IsNaN(s.Hunger)) {
+            if (s.HasVitals && !double.IsNaN(s.Hunger)) {
                 if (!hungerLow && s.Hunger < LOW) { hungerLow = true; Add(c.NotifyHungerThirst, "Hunger is low", string.Format("{0}% left: time to eat.", Math.Round(s.Hunger * 100)), Ink.Warn); }
                 else if (hungerLow && s.Hunger > BACK) hungerLow = false;
             }
-            if (s.Read0 && !double.IsNaN(s.Thirst)) {
+            if (s.HasVitals && !double.IsNaN(s.Thirst)) {
                 if (!thirstLow && s.Thirst < LOW) {
                     thirstLow = true;
                     string hint = WaterHint == null ? null : WaterHint();

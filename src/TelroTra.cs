@@ -74,7 +74,7 @@ namespace TelroTra
             // line of their own, one of them not seen lately.
             var stats = new Stats
             {
-                Known = true, Read0 = true,
+                Known = true, HasVitals = true,
                 Health = 0.82, Stamina = 0.45, Hunger = 0.22, Thirst = 0.6,
                 Oxygen = 0.7, Blood = 0.88, Bleeding = true,
                 Info = new Info
@@ -110,7 +110,7 @@ namespace TelroTra
             // Prime crossing through growth, a patrol and done.
             var nt = new Notifier(config) { WaterHint = () => "Water: 230 m north-east." };
             var nc = new Prime { Known = true, Growth = 0.49, Done = 3 };
-            var ns = new Stats { Known = true, Read0 = true, Hunger = 0.50, Thirst = 0.30 };
+            var ns = new Stats { Known = true, HasVitals = true, Hunger = 0.50, Thirst = 0.30 };
             nt.OnView(nc, ns);
             // The first OnView is the baseline. This second one crosses growth 0.5, a task, the
             // patrol flag and a drop in thirst.
@@ -238,7 +238,7 @@ namespace TelroTra
     public class Stats
     {
         public bool Known;
-        public bool Read0;     // his record had vitals to read this time
+        public bool HasVitals;     // his record had vitals to read this time
         public double Health = double.NaN, Stamina = double.NaN, Hunger = double.NaN,
             Thirst = double.NaN, Oxygen = double.NaN, Blood = double.NaN;
         public bool Bleeding;
@@ -255,7 +255,7 @@ namespace TelroTra
             Bleeding = me.TryGetValue("bleeding", out var b) && b is bool && (bool)b;
             var vitals = me.TryGetValue("vitals", out var v)
                 ? v as Dictionary<string, object> : null;
-            Read0 = vitals != null;
+            HasVitals = vitals != null;
             // Blood and bleeding are already updated; the bars keep their last values.
             if (vitals == null) return;
             Health = Api.Num(vitals, "health");
@@ -292,7 +292,7 @@ namespace TelroTra
             var lines = new List<CardLine>();
             if (!Known) {
                 lines.Add(new CardLine { Text = "Stats: spawn in to see them", Ink = Ink.Dim });
-            } else if (!Read0) {
+            } else if (!HasVitals) {
                 lines.Add(new CardLine { Text = "Stats: the server doesn't send them yet", Ink = Ink.Dim });
             } else {
                 // Every bar shows while it reads: a bar with no water in it
