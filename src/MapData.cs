@@ -23,7 +23,7 @@ namespace TelroTra
         // Nested sub-areas, read from the "deep" polygons.
         public List<double[][]> Deep = new List<double[][]>();
         public string Animals = "";
-        public string Ft = "";
+        public string FoodType = "";
     }
 
     public class MapData
@@ -106,7 +106,7 @@ namespace TelroTra
             if (o.TryGetValue("animals", out var an) && an is object[] aa) s.Animals = string.Join(", ", aa);
             // "what" fills in the name only when "name" is missing, null or empty.
             if (s.Name == "" && o.TryGetValue("what", out var w)) s.Name = w != null ? w.ToString() : "";
-            s.Ft = S(o, "ft");
+            s.FoodType = S(o, "ft");
             return s;
         }
 

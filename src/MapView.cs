@@ -295,7 +295,7 @@ public class MapView : FrameworkElement
                 {
                     if (f.Cat == "juvenile" && !young) continue;
                     // An empty food type counts as plants.
-                    if (need != null && !need.Contains(f.Ft == "" ? "plants" : f.Ft)) continue;
+                    if (need != null && !need.Contains(f.FoodType == "" ? "plants" : f.FoodType)) continue;
                     if (InView(f.X, f.Y) && FoodFill.TryGetValue(f.Cat, out Brush? fill))
                         dc.DrawEllipse(fill, null, At(f.X, f.Y), 2.2, 2.2);
                 }

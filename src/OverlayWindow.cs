@@ -599,7 +599,7 @@ namespace TelroTra
             else if (type == "food" && m.TryGetValue("list", out var fx) && fx is object[] fa)
             {
                 view.LiveFood = fa.OfType<Dictionary<string, object>>()
-                    .Select(o => new Shape { Cat = o.TryGetValue("cat", out var cv) ? (cv?.ToString() ?? "") : "", Ft = o.TryGetValue("ft", out var fv) ? (fv?.ToString() ?? "") : "", X = Api.Num(o, "x"), Y = Api.Num(o, "y") }).ToList();
+                    .Select(o => new Shape { Cat = o.TryGetValue("cat", out var cv) ? (cv?.ToString() ?? "") : "", FoodType = o.TryGetValue("ft", out var fv) ? (fv?.ToString() ?? "") : "", X = Api.Num(o, "x"), Y = Api.Num(o, "y") }).ToList();
                 view.LiveFoodAt = new Point(Api.Num(m, "cx"), Api.Num(m, "cy"));
                 view.LiveFoodReach = Api.Num(m, "reach");
                 view.LiveFoodTime = DateTime.UtcNow;
