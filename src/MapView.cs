@@ -73,7 +73,7 @@ public class MapView : FrameworkElement
         ["aionly"] = Color.FromRgb(255, 45, 240),
     };
     // Zones drawn with a soft glow on their outside.
-    static readonly HashSet<string> WebZones = ["safe", "noai", "aionly"];
+    static readonly HashSet<string> GlowZones = ["safe", "noai", "aionly"];
     static readonly Dictionary<string, Brush> FoodFill = new()
     {
         ["fruit"] = B(255, 255, 214, 10),
@@ -246,8 +246,8 @@ public class MapView : FrameworkElement
                 foreach (Shape z in Data.Zones)
                     if (shapes.TryGetValue(z, out Geometry? g) && ZoneColour.TryGetValue(z.Cat, out Color col))
                     {
-                        bool raster = WebZones.Contains(z.Cat), strong = z.Cat == "sanctuary" || raster || Live.Contains(z.Id), here = Here.Contains(z.Id);
-                        if (raster)
+                        bool glow = GlowZones.Contains(z.Cat), strong = z.Cat == "sanctuary" || glow || Live.Contains(z.Id), here = Here.Contains(z.Id);
+                        if (glow)
                         {
                             // Glow on the outside only: clip away the zone's interior.
                             var inv = new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(Rect.Inflate(view, view.Width, view.Height)), g);
@@ -264,7 +264,7 @@ public class MapView : FrameworkElement
                         }
                         // Fill alpha is 13 for glowing zones, 60 for other strong zones and 12 for
                         // the rest. Zones that are not strong also get a thin dashed outline.
-                        var fill = new SolidColorBrush(Color.FromArgb((byte)(raster ? 13 : strong ? 60 : 12), col.R, col.G, col.B));
+                        var fill = new SolidColorBrush(Color.FromArgb((byte)(glow ? 13 : strong ? 60 : 12), col.R, col.G, col.B));
                         var line = new SolidColorBrush(Color.FromArgb((byte)(strong ? 255 : 110), col.R, col.G, col.B));
                         dc.DrawGeometry(fill, Stroke(line, here ? 3.5 : strong ? 2 : 1.2, strong ? null : new DashStyle([3, 3], 0)), g);
                     }
