@@ -800,7 +800,7 @@ namespace TelroTra
                 // The current zoom first snaps to the nearest level. On a tie the lower level
                 // wins, so zoom 3 snaps to 2, and a wheel-up then gives 4.
                 var i = Array.IndexOf(levels, levels.OrderBy(v => Math.Abs(v - view.FullZoom)).First());
-                i = (int)Math.Max(0, Math.Min(levels.Length - 1, i + (e.Delta > 0 ? 1 : -1)));
+                i = Math.Max(0, Math.Min(levels.Length - 1, i + (e.Delta > 0 ? 1 : -1)));
                 view.FullZoom = levels[i];
             }
             else
@@ -809,7 +809,7 @@ namespace TelroTra
                 var i = Array.IndexOf(steps, steps.OrderBy(v => Math.Abs(v - view.Metres)).First());
                 // Wheel up zooms in, so it moves to fewer metres. Example: 1000 is equally far
                 // from 800 and 1200, snaps to 800, and a wheel-up then gives 500.
-                i = (int)Math.Max(0, Math.Min(steps.Length - 1, i + (e.Delta > 0 ? -1 : 1)));
+                i = Math.Max(0, Math.Min(steps.Length - 1, i + (e.Delta > 0 ? -1 : 1)));
                 view.Metres = steps[i];
             }
             Remember();

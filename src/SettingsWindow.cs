@@ -340,9 +340,9 @@ namespace TelroTra {
             var row = st.Add(new FlowLayoutPanel { Height = 36, Width = 420, FlowDirection = FlowDirection.LeftToRight }, 42);
             // The hooks are read once, when the tab is built. A null hook makes its button do
             // nothing.
-            foreach (var item in new[] { ("Check for updates now", (Action)h.CheckForUpdates),
-                                         ("What's new", (Action)h.WhatsNew),
-                                         ("Quick guide", (Action)h.Guide) }) {
+            foreach (var item in new[] { ("Check for updates now", h.CheckForUpdates),
+                                         ("What's new", h.WhatsNew),
+                                         ("Quick guide", h.Guide) }) {
                 string text = item.Item1; Action act = item.Item2;
                 var b = new Button { Text = text, AutoSize = true, Height = 30, Margin = new Padding(0, 0, 8, 0) };
                 b.Click += (_, __) => act?.Invoke();
