@@ -151,8 +151,7 @@ namespace TelroTra {
                 ("voice", "Voice", "How you're talking, and who's talking (Settings, Voice)."),
                 ("notes", "Notifications", "Top left of the screen to start with, only while there's one to show."),
             };
-            foreach (var i in items) {
-                string key = i.key; string title = i.title; string about = i.about;
+            foreach (var (key, title, about) in items) {
                 // "map" is read from MapShown. Any other window missing from c.Windows shows as
                 // unticked. Changes go only to WindowChanged, not to the config.
                 bool now = key == "map" ? c.MapShown : (c.Windows.TryGetValue(key, out var place) && place.Shown);
@@ -258,9 +257,8 @@ namespace TelroTra {
             st.Line("How see-through each window is: left more see-through, right solid.");
             st.Gap(8);
             Slider(st, "The map", c.Opacity, v => { c.Opacity = v; h.OpacityChanged?.Invoke(); });
-            foreach (var w in new[] { ("prime", "Prime conditions"), ("stats", "Stats"),
-                                      ("status", "Where you are"), ("voice", "Voice"), ("notes", "Notifications") }) {
-                string key = w.Item1; string title = w.Item2;
+            foreach (var (key, title) in new[] { ("prime", "Prime conditions"), ("stats", "Stats"),
+                                                 ("status", "Where you are"), ("voice", "Voice"), ("notes", "Notifications") }) {
                 // A window with no entry in c.Windows gets no slider.
                 if (c.Windows.TryGetValue(key, out var place))
                     Slider(st, title, place.Opacity, v => { place.Opacity = v; h.OpacityChanged?.Invoke(); });
@@ -340,10 +338,9 @@ namespace TelroTra {
             var row = st.Add(new FlowLayoutPanel { Height = 36, Width = 420, FlowDirection = FlowDirection.LeftToRight }, 42);
             // The hooks are read once, when the tab is built. A null hook makes its button do
             // nothing.
-            foreach (var item in new[] { ("Check for updates now", h.CheckForUpdates),
-                                         ("What's new", h.WhatsNew),
-                                         ("Quick guide", h.Guide) }) {
-                string text = item.Item1; Action act = item.Item2;
+            foreach (var (text, act) in new[] { ("Check for updates now", h.CheckForUpdates),
+                                                ("What's new", h.WhatsNew),
+                                                ("Quick guide", h.Guide) }) {
                 var b = new Button { Text = text, AutoSize = true, Height = 30, Margin = new Padding(0, 0, 8, 0) };
                 b.Click += (_, __) => act?.Invoke();
                 row.Controls.Add(b);
