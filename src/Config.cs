@@ -24,7 +24,7 @@ namespace TelroTra
         public const string LiveServer = "https://ralnolia.example";
         public const string OldLiveServer = "https://privador.example/ralnolia";
 
-        public string Server = "https://ralnolia.example";
+        public string Server = LiveServer;
         // Optional Basic login for a site behind an access gate.
         public string SiteLogin = "";
         public string Token = "";
