@@ -59,7 +59,6 @@ namespace TelroTra
         bool savingWaypoints;
         volatile int waypointEdits;
         const int WAYPOINT_LIMIT = 20;
-        const int WM_HOTKEY = 0x0312;
 
         public OverlayWindow(Config config)
         {
@@ -93,8 +92,8 @@ namespace TelroTra
 
             var work = SystemParameters.WorkArea;
             prime = Panel("prime", "Prime conditions", config.Left + config.Size + 12, config.Top, 300);
-            stats = Panel("stats", "Stats", config.Left, config.Top + config.Size + 24 + 12, 260);
-            where = Panel("status", "Where you are", config.Left, config.Top + config.Size + 24 + 190, 260);
+            stats = Panel("stats", "Stats", config.Left, config.Top + config.Size + MapView.STATUS + 12, 260);
+            where = Panel("status", "Where you are", config.Left, config.Top + config.Size + MapView.STATUS + 190, 260);
             voiceWin = Panel("voice", "Voice", work.Right - 330, work.Top + 140, 300);
             notes = Panel("notes", "Notifications", work.Left + 16, work.Top + 16, 300);
             notes.HasLines = false;
@@ -284,9 +283,9 @@ namespace TelroTra
             var side = view.FullMap ? config.FullSize : config.Size;
             view.PanelH = view.PanelHeight(side);
             Width = side;
-            // The map is a square of side pixels, with 24 pixels and the panel height below it.
-            // The panels placed in the constructor use the same 24.
-            Height = side + 24 + view.PanelH;
+            // The map is a square of side pixels, with the status row and the panel height below
+            // it. The panels placed in the constructor leave the same status row.
+            Height = side + MapView.STATUS + view.PanelH;
         }
 
         void ApplyVisibility()
@@ -375,7 +374,7 @@ namespace TelroTra
 
         IntPtr Hook(IntPtr h, int msg, IntPtr w, IntPtr l, ref bool handled)
         {
-            if (msg == WM_HOTKEY)
+            if (msg == Native.WM_HOTKEY)
             {
                 if ((int)w == 1) SetInteractive(!interactive);
                 if ((int)w == 2) ToggleHidden();
