@@ -218,8 +218,8 @@ namespace TelroTra
         public async Task<string> MapImage()
         {
             // Downloaded once into the overlay's own folder and kept there.
-            var path = System.IO.Path.Combine(Config.Folder, MapImageName);
-            if (System.IO.File.Exists(path))
+            var path = Path.Combine(Config.Folder, MapImageName);
+            if (File.Exists(path))
             {
                 return path;
             }

@@ -20,9 +20,9 @@ namespace TelroTra {
         public string Text = "";
         public string Right;                  // right-aligned note
         public double Bar = Double.NaN;       // 0..1, NaN = no bar
-        public System.Windows.Media.Color BarColour = Colors.White;
+        public Color BarColour = Colors.White;
         /// <summary>A dot before the text; null for none.</summary>
-        public System.Windows.Media.Color? Dot;
+        public Color? Dot;
         public Ink Ink;
         public bool Gap;                      // vertical space before
 
@@ -46,22 +46,22 @@ namespace TelroTra {
         public string Caption = "";
         public bool Interactive;
 
-        static readonly System.Windows.Media.Brush Ground  = B(215, 12, 20, 18);
-        static readonly System.Windows.Media.Brush DoneInk = B(255, 120, 230, 150);
-        static readonly System.Windows.Media.Brush WarnInk = B(255, 255, 179, 64);
-        static readonly System.Windows.Media.Brush BadInk  = B(255, 255, 99, 88);
-        static readonly System.Windows.Media.Brush PlainInk= B(255, 210, 214, 210);
-        static readonly System.Windows.Media.Brush DimInk  = B(255, 150, 158, 154);
-        static readonly System.Windows.Media.Brush Track   = B(90, 255, 255, 255);
+        static readonly Brush Ground  = B(215, 12, 20, 18);
+        static readonly Brush DoneInk = B(255, 120, 230, 150);
+        static readonly Brush WarnInk = B(255, 255, 179, 64);
+        static readonly Brush BadInk  = B(255, 255, 99, 88);
+        static readonly Brush PlainInk= B(255, 210, 214, 210);
+        static readonly Brush DimInk  = B(255, 150, 158, 154);
+        static readonly Brush Track   = B(90, 255, 255, 255);
         // Panels being edited get the active edge; the rest the quiet one.
-        static readonly System.Windows.Media.Pen Edge      = new Pen(B(220, 244, 178, 95), 1.5);
-        static readonly System.Windows.Media.Pen EdgeActive= new Pen(B(255, 87, 242, 135), 2.5);
-        static readonly System.Windows.Media.Pen DotEdge   = new Pen(B(200, 0, 0, 0), 1);
+        static readonly Pen Edge      = new Pen(B(220, 244, 178, 95), 1.5);
+        static readonly Pen EdgeActive= new Pen(B(255, 87, 242, 135), 2.5);
+        static readonly Pen DotEdge   = new Pen(B(200, 0, 0, 0), 1);
 
         /// <summary>
         /// Frozen brushes are read-only, so every panel can share them without change tracking.
         /// </summary>
-        static System.Windows.Media.Brush B(byte a, byte r, byte g, byte b) {
+        static Brush B(byte a, byte r, byte g, byte b) {
             var x = new SolidColorBrush(Color.FromArgb(a, r, g, b)); x.Freeze(); return x;
         }
 
@@ -88,7 +88,7 @@ namespace TelroTra {
         /// </summary>
         double Dip => VisualTreeHelper.GetDpi(this).PixelsPerDip;
 
-        static System.Windows.Media.Brush InkBrush(Ink ink) {
+        static Brush InkBrush(Ink ink) {
             switch (ink) {
                 case Ink.Dim: return DimInk;
                 case Ink.Bad: return BadInk;
@@ -151,7 +151,7 @@ namespace TelroTra {
                 if (l.Gap) y += GAP;
                 double x = PAD;
                 var t = Text(l.Text, l.Ink, Room(l, room), bold: l.Bold);
-                if (l.Dot is System.Windows.Media.Color c) {
+                if (l.Dot is Color c) {
                     var fill = new SolidColorBrush(c); fill.Freeze();
                     // The dot centres on the first text row, capped at 16 high, so a wrapped line
                     // keeps its dot by the first row.

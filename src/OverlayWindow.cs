@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Windows.Forms;
-using WinForms = System.Windows.Forms;
 
 namespace TelroTra
 {
@@ -480,8 +479,8 @@ namespace TelroTra
             if (relinkAsked) return;
             relinkAsked = true;
             tray?.ShowBalloonTip(6000, "LORDATRA Overlay", "The website doesn't know this PC's link any more. Link it again from the tray icon: Settings, Link again with a new code.", ToolTipIcon.Warning);
-            if (System.Windows.MessageBox.Show("The website doesn't know this PC's link any more (was it disconnected on the website's Map tab?)." + System.Environment.NewLine
-                + System.Environment.NewLine + "Link it again now? You'll need a new code from the Map tab (Connect the overlay app).",
+            if (System.Windows.MessageBox.Show("The website doesn't know this PC's link any more (was it disconnected on the website's Map tab?)." + Environment.NewLine
+                + Environment.NewLine + "Link it again now? You'll need a new code from the Map tab (Connect the overlay app).",
                 "LORDATRA Overlay", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) Relink();
         }
 

@@ -22,7 +22,7 @@ namespace TelroTra {
                 // Parsed invariantly so "1.5" reads the same in every locale; a malformed number
                 // throws here.
                 Snapshot.VoiceTest(argv[vi + 1], argv[vi + 2],
-                    Double.Parse(argv[vi + 3], System.Globalization.CultureInfo.InvariantCulture), argv[vi + 4]);
+                    Double.Parse(argv[vi + 3], CultureInfo.InvariantCulture), argv[vi + 4]);
                 return;
             }
             var mutex = new System.Threading.Mutex(true, "TelroTra-single", out bool fresh);

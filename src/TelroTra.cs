@@ -21,7 +21,6 @@ using System.Reflection;
 using System.IO.Compression;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using Forms = System.Windows.Forms;
 
 namespace TelroTra
 {
