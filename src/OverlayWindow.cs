@@ -622,19 +622,19 @@ namespace TelroTra
                     }
                     view.Live = ids;
                 }
-                var mem = m.TryGetValue("me", out var memx) ? memx as Dictionary<string, object> : null;
-                if (mem != null)
+                var me = m.TryGetValue("me", out var im) ? im as Dictionary<string, object> : null;
+                if (me != null)
                 {
                     // Counted and Here are only replaced when the message has "me". Otherwise the
                     // previous sets stay.
-                    view.Counted = new HashSet<string>(Strings(mem, "counted"));
-                    view.Here = new HashSet<string>(Strings(mem, "here"));
-                    view.Diet = mem.TryGetValue("diet_type", out var dt) && dt != null ? dt.ToString() : "";
-                    view.Species = mem.TryGetValue("species", out var sp2) && sp2 != null ? sp2.ToString() : "";
-                    view.Growth = Api.Num(mem, "growth");
+                    view.Counted = new HashSet<string>(Strings(me, "counted"));
+                    view.Here = new HashSet<string>(Strings(me, "here"));
+                    view.Diet = me.TryGetValue("diet_type", out var dt) && dt != null ? dt.ToString() : "";
+                    view.Species = me.TryGetValue("species", out var sp) && sp != null ? sp.ToString() : "";
+                    view.Growth = Api.Num(me, "growth");
                 }
-                if (m.TryGetValue("mates", out var max) && max is object[] mates2)
-                    foreach (var row in mates2.OfType<Dictionary<string, object>>())
+                if (m.TryGetValue("mates", out var mx) && mx is object[] mates)
+                    foreach (var row in mates.OfType<Dictionary<string, object>>())
                     {
                         var id = row.TryGetValue("id", out var idv) ? idv?.ToString() : null;
                         if (id != null) view.MateInfo[id] = (Api.Num(row, "health"), row.TryGetValue("bleeding", out var bv) && bv is bool b && b);
@@ -644,8 +644,8 @@ namespace TelroTra
                 // Growth only counts as below or above 0.5 here, so growth changes within one side
                 // do not repaint.
                 if (key != view.StateKey) { view.StateKey = key; stateVersion++; }
-                view.Prime.Read(mem);
-                statsData.Read(mem);
+                view.Prime.Read(me);
+                statsData.Read(me);
                 prime.SetLines(view.Prime.Cards());
                 stats.SetLines(statsData.Lines());
                 notifier.OnView(view.Prime, statsData);
