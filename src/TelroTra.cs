@@ -107,17 +107,17 @@ namespace TelroTra
 
             // Notifier: a water lead with a distance attached, and the
             // Prime crossing through growth, a patrol and done.
-            var nt = new Notifier(config) { WaterHint = () => "Water: 230 m north-east." };
-            var nc = new Prime { Known = true, Growth = 0.49, Done = 3 };
-            var ns = new Stats { Known = true, HasVitals = true, Hunger = 0.50, Thirst = 0.30 };
-            nt.OnView(nc, ns);
+            var notifier = new Notifier(config) { WaterHint = () => "Water: 230 m north-east." };
+            var notePrime = new Prime { Known = true, Growth = 0.49, Done = 3 };
+            var noteStats = new Stats { Known = true, HasVitals = true, Hunger = 0.50, Thirst = 0.30 };
+            notifier.OnView(notePrime, noteStats);
             // The first OnView is the baseline. This second one crosses growth 0.5, a task, the
             // patrol flag and a drop in thirst.
-            nc.Growth = 0.51; nc.Done = 4; nc.Flags["patrol"] = true;
-            ns.Thirst = 0.20;
-            nt.OnView(nc, ns);
-            nt.OnInfo(new Info { Now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Bounty = 2500 });
-            Save(folder, "notes.png", Card(nt.Lines(false), 300));
+            notePrime.Growth = 0.51; notePrime.Done = 4; notePrime.Flags["patrol"] = true;
+            noteStats.Thirst = 0.20;
+            notifier.OnView(notePrime, noteStats);
+            notifier.OnInfo(new Info { Now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Bounty = 2500 });
+            Save(folder, "notes.png", Card(notifier.Lines(false), 300));
 
             // The cards are written even without map data; the map picture needs it.
             if (data == null) { return; }
