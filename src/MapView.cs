@@ -124,7 +124,7 @@ public class MapView : FrameworkElement
             var brush = line.Warn ? WarnInk : line.Done ? DoneInk : line.Header ? Brushes.White : PlainInk;
             var ft = new FormattedText(line.Text, System.Globalization.CultureInfo.CurrentUICulture,
                 FlowDirection.LeftToRight, line.Header ? PanelBold : PanelFace, line.Header ? 12.5 : 11.5, brush, Dip)
-            { MaxTextWidth = Math.Max(50, width - 16) };
+            { MaxTextWidth = Math.Max(50, width - PAD * 2) };
             texts.Add(ft);
         }
         return texts;
@@ -132,7 +132,7 @@ public class MapView : FrameworkElement
     /// <summary>
     /// This must match the drawing loop below: each line's height plus 1, plus PAD above and below.
     /// </summary>
-    public double PanelHeight(double width) => !ShowPrime ? 0 : PanelTexts(width).Sum(t => t.Height + 1) + 16;
+    public double PanelHeight(double width) => !ShowPrime ? 0 : PanelTexts(width).Sum(t => t.Height + 1) + PAD * 2;
     Shape? NeededZone()
     {
         if (Data == null || !Me.Has) return null;
