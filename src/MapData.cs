@@ -28,7 +28,7 @@ namespace TelroTra
 
     public class MapData
     {
-        // map_data.json lives in the mod's data folder (Config.Folder).
+        // map_data.json lives in the overlay's own folder (Config.Folder).
         static string CacheFile { get { return Path.Combine(Config.Folder, "map_data.json"); } }
 
         public string Version = "";
